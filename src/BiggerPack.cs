@@ -90,7 +90,7 @@ namespace BiggerPack
 
         internal static void TurnOff(string row, string reason)
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(Guid);
             Active = false;
             Log.LogError("BiggerPack is off: could not apply " + row + " (" + reason + "). The game runs unchanged.");
         }
