@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BiggerPack;
 using HarmonyLib;
@@ -30,6 +31,12 @@ public class PluginTests
         before?.Invoke();
         Console.SetOut(log = new StringWriter());
         return new Game();
+    }
+
+    private static void Play(Game game, params string[] lines)
+    {
+        foreach (var line in lines)
+            game.Do(line);
     }
 
     private static int PatchedByPlugin() =>
@@ -60,5 +67,62 @@ public class PluginTests
         Assert.Contains("BiggerPack is off: could not apply visuals refresh (anchor not found: RefreshVisuals ldc.i4.4 count 2).", log.ToString());
         Assert.Equal(0, PatchedByPlugin());
         Assert.Equal(4, BackpackData.Create().itemSlots.Length);
+    }
+
+    [Fact]
+    public void Job3_SlotsFiveToEightAreDrawnAtAnchorsLikeTheFourBelow()
+    {
+        var game = Start();
+        Play(game, "hold Rope", "open", "forward", "point 2", "release", "hold Lantern", "open", "point 1", "release");
+        var anchors = game.visuals.backpackSlots;
+        Assert.Equal("BiggerPackSlot6", anchors[5].name);
+        Assert.Equal(anchors[1].localPosition, anchors[5].localPosition);
+        Assert.Same(anchors[1].parent, anchors[5].parent);
+        Assert.Equal("Rope", anchors[5].GetChild(0).name);
+        Assert.Equal("Lantern", anchors[0].GetChild(0).name);
+        Play(game, "open", "forward", "point 2", "release");
+        Assert.StartsWith("slots: 1 Lantern, 2 -, 3 -, 4 -, 5 -, 6 -, 7 -, 8 -\nanchors: Slot1 [Lantern], Slot2 [], Slot3 [], Slot4 [], "
+            + "BiggerPackSlot5 [], BiggerPackSlot6 [], BiggerPackSlot7 [], BiggerPackSlot8 []\nhand: Rope", game.State());
+    }
+
+    [Fact]
+    public void Job3_VisualsWithFewerThanFourAnchorsAreLeftAloneAndLoggedOnce()
+    {
+        var game = Start();
+        game.visuals.backpackSlots = game.visuals.backpackSlots.Take(3).ToArray();
+        Play(game, "receive 1 2 3 4", "receive 2 2 2 2");
+        Assert.Equal(new[] { "Lantern", "Lantern", "Lantern" }, game.visuals.backpackSlots.Select(anchor => anchor.GetChild(0).name));
+        Assert.Single(Regex.Matches(log.ToString(), "Left backpack visuals with 3 slot anchors unchanged"));
+    }
+
+    [Fact]
+    public void Job7_TheWheelShowsEightSlotsOnTwoPages()
+    {
+        var game = Start();
+        Play(game, "open");
+        Assert.Contains("wheel: stash, slot 1, slot 2, slot 3, slot 4\ntext: \nlabel: Pocket 1/2\narrows: next\n", game.State());
+        Play(game, "forward");
+        Assert.Contains("wheel: stash, slot 5, slot 6, slot 7, slot 8\ntext: \nlabel: Pocket 2/2\narrows: prev\n", game.State());
+        Play(game, "click prev", "language ja", "click next");
+        Assert.Contains("wheel: stash, slot 5, slot 6, slot 7, slot 8\ntext: \nlabel: ポケット 2/2\narrows: prev\n", game.State());
+        // The emote wheel is 600 wide and the backpack wheel 400: its arrow at x 250 lands at 250 * 2/3.
+        var next = (RectTransform)game.wheel.transform.Find("BiggerPackNextPage");
+        Assert.Equal(250f * 400f / 600f, next.anchoredPosition.x, 3);
+        Assert.Equal(400f / 600f, next.localScale.x, 3);
+    }
+
+    [Fact]
+    public void Job7_WithoutEmoteArrowsKeysTurnPagesAndOtherBackpacksAreNotPaged()
+    {
+        var game = Start();
+        game.emotes.nextButton = null;
+        Play(game, "open", "forward", "back", "forward");
+        Assert.Contains("wheel: stash, slot 5, slot 6, slot 7, slot 8\ntext: \nlabel: Pocket 2/2\narrows: \n", game.State());
+        Assert.Single(Regex.Matches(log.ToString(), "the emote wheel arrows were not found"));
+
+        game = Start();
+        game.character.player.backpackSlot.backpackType = BackpackSlot.BackpackType.Pouch;
+        Play(game, "open", "forward");
+        Assert.Contains("wheel: stash, slot 1, slot 2, slot 3, slot 4\ntext: \nlabel: -\narrows: \n", game.State());
     }
 }
