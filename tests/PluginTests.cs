@@ -125,4 +125,29 @@ public class PluginTests
         Play(game, "open", "forward");
         Assert.Contains("wheel: stash, slot 1, slot 2, slot 3, slot 4\ntext: \nlabel: -\narrows: \n", game.State());
     }
+
+    [Fact]
+    public void Job2_AReceivedBackpackFillsAsManySlotsAsItHoldsAndClearsTheRest()
+    {
+        var game = Start();
+        Play(game, "receive 4 3 2 1 1 2 3 4");
+        Assert.StartsWith("slots: 1 Apple, 2 Compass, 3 Lantern, 4 Rope, 5 Rope, 6 Lantern, 7 Compass, 8 Apple\n", game.State());
+        Play(game, "receive 1 2 3 4");
+        Assert.StartsWith("slots: 1 Rope, 2 Lantern, 3 Compass, 4 Apple, 5 -, 6 -, 7 -, 8 -\n", game.State());
+    }
+
+    [Fact]
+    public void Job4_AWornNormalBackpackWeighsHalfRoundedUpAndHeldItemsFull()
+    {
+        var game = Start();
+        Play(game, "receive 1 2 3", "hold Apple");
+        Assert.Equal(6, game.afflictions.currentWeight);
+        game.character.player.backpackSlot.backpackType = BackpackSlot.BackpackType.Pouch;
+        MonoBehaviour.RunFrame();
+        Assert.Equal(10, game.afflictions.currentWeight);
+
+        game = Start(enabled: false);
+        Play(game, "receive 1 2 3", "hold Apple");
+        Assert.Equal(10, game.afflictions.currentWeight);
+    }
 }
