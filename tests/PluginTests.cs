@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using BepInEx;
 using BiggerPack;
 using HarmonyLib;
+using Photon.Pun;
 using UnityEngine;
 using Xunit;
 
@@ -44,6 +45,10 @@ public class PluginTests
 
     private static IEnumerable<CodeInstruction> ExtraFour(IEnumerable<CodeInstruction> code) =>
         new[] { new CodeInstruction(OpCodes.Ldc_I4_4), new CodeInstruction(OpCodes.Pop) }.Concat(code);
+
+    private static IEnumerable<CodeInstruction> ExtraLength(IEnumerable<CodeInstruction> code) =>
+        new[] { new CodeInstruction(OpCodes.Ldarg_0), CodeInstruction.LoadField(typeof(BackpackWheel), nameof(BackpackWheel.slices)),
+            new CodeInstruction(OpCodes.Ldlen), new CodeInstruction(OpCodes.Pop) }.Concat(code);
 
     [Fact]
     public void Job1_LoadPatchesAllOrNothingAsConfigured()
@@ -149,5 +154,53 @@ public class PluginTests
         game = Start(enabled: false);
         Play(game, "receive 1 2 3", "hold Apple");
         Assert.Equal(10, game.afflictions.currentWeight);
+    }
+
+    [Fact]
+    public void Job5_TheModCheckTurnsOffOrAnnouncesAndALaterBrokenAnchorWithdraws()
+    {
+        Start(before: () => new Harmony("other.mod").Patch(AccessTools.Method(typeof(BackpackData), "Init"),
+            transpiler: new HarmonyMethod(typeof(PluginTests), nameof(ExtraFour))));
+        Assert.Contains("BiggerPack is off: could not apply BackpackData.Init (also patched by other.mod).", log.ToString());
+        Assert.Equal(0, PatchedByPlugin());
+
+        var game = Start();
+        Play(game, "join r1", "open");
+        Assert.Equal("1.0.0", PhotonNetwork.LocalPlayer.CustomProperties["quadero.biggerpack"]);
+        new Harmony("other.mod").Patch(AccessTools.Method(typeof(BackpackWheel), nameof(BackpackWheel.InitWheel)),
+            transpiler: new HarmonyMethod(typeof(PluginTests), nameof(ExtraLength)) { priority = Priority.First });
+        MonoBehaviour.RunFrame();
+        Assert.Empty(PhotonNetwork.LocalPlayer.CustomProperties);
+        Assert.Contains("(anchor not found: InitWheel ldlen count 2). Slots 5-8 are locked until the game restarts.", log.ToString());
+        Assert.False(game.wheel.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void Job6_SlotsFiveToEightTakeAnItemOnlyWhenEveryPlayerAnnounced()
+    {
+        var game = Start();
+        Play(game, "join r1", "player Ann 1.0.0", "hold Rope", "open", "forward", "point 1", "release");
+        Assert.StartsWith("slots: 1 -, 2 -, 3 -, 4 -, 5 Rope,", game.State());
+        Assert.EndsWith("room: r1 You 1.0.0, Ann 1.0.0", game.State());
+        Play(game, "player Bob", "hold Lantern", "open", "forward", "point 3");
+        Assert.Contains("text: Slots 5-8 need BiggerPack on every player.\n", game.State());
+        Play(game, "release", "open", "forward", "point 3", "leave 3");
+        Assert.Contains("slots: 1 -, 2 -, 3 -, 4 -, 5 Rope, 6 -, 7 -, 8 -\n", game.State());
+        Assert.Contains("hand: Lantern; weight: 6\nwheel: stash, slot 5, slot 6, slot 7, slot 8\ntext: \n", game.State());
+        Play(game, "back", "point 2", "release");
+        Assert.StartsWith("slots: 1 -, 2 Lantern, 3 -, 4 -, 5 Rope, 6 -, 7 -, 8 -\n", game.State());
+    }
+
+    [Fact]
+    public void Job6_AnOccupiedSlotIsRefusedAndACentredStickClearsTheRefusal()
+    {
+        var game = Start();
+        Play(game, "receive 1 1 1 1 1", "join r1", "player Bob", "hold Lantern", "open", "forward", "stick -0.6 -0.8");
+        Assert.Contains("wheel: stash, slot 5, slot 6, slot 7, slot 8\ntext: Slots 5-8 need BiggerPack on every player.\n", game.State());
+        Play(game, "stick 0 0");
+        Assert.Contains("text: \n", game.State());
+        Play(game, "stick 0.8 0.6", "release");
+        Assert.Contains("Stash into slot 5 refused: the slot is not empty.", log.ToString());
+        Assert.Contains("hand: Lantern", game.State());
     }
 }
