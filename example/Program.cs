@@ -100,7 +100,7 @@ public sealed class Game
                 input.selectSlotBackwardWasPressed = true;
                 break;
             case "click":
-                var arrow = wheel.transform.Find(words[1] == "next" ? "BiggerPackNextPage" : "BiggerPackPrevPage");
+                var arrow = Arrow(words[1]);
                 if (arrow != null && arrow.gameObject.activeSelf)
                     arrow.GetComponent<Button>().onClick.Invoke();
                 break;
@@ -143,6 +143,9 @@ public sealed class Game
         input.selectSlotForwardWasPressed = input.selectSlotBackwardWasPressed = false;
     }
 
+    // The plugin's copy of the emote wheel's "next" or "prev" arrow.
+    private Transform Arrow(string name) => wheel.transform.Find(name == "next" ? "BiggerPackNextPage" : "BiggerPackPrevPage");
+
     public string State()
     {
         var slots = character.player.backpackSlot.data.itemSlots;
@@ -156,8 +159,7 @@ public sealed class Game
                 .Select(slice => (slice.data.isStashSlice ? "stash" : "slot " + (slice.data.slotID + 1)) + (slice.chosen ? "*" : "")))),
             "text: " + wheel.chosenItemText.text,
             "label: " + (label != null && label.gameObject.activeInHierarchy ? label.GetComponent<TextMeshProUGUI>().text : "-"),
-            "arrows: " + string.Join(" ", new[] { "prev", "next" }.Where(name => wheel.transform.Find(name == "next" ? "BiggerPackNextPage" : "BiggerPackPrevPage") is Transform arrow
-                && arrow.gameObject.activeInHierarchy)),
+            "arrows: " + string.Join(" ", new[] { "prev", "next" }.Where(name => Arrow(name) is Transform arrow && arrow.gameObject.activeInHierarchy)),
             "room: " + (PhotonNetwork.OfflineMode ? "offline" : !PhotonNetwork.InRoom ? "none" : PhotonNetwork.CurrentRoom.Name + " " + string.Join(", ",
                 PhotonNetwork.PlayerList.Select(player => player.NickName + " " + (player.CustomProperties.TryGetValue("quadero.biggerpack", out var protocol) ? protocol : "-")))));
     }

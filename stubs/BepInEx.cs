@@ -37,7 +37,7 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), true);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; }
@@ -89,7 +89,7 @@ namespace BepInEx.Configuration
         private readonly List<(string Section, string Key, string Value, string Description)> entries =
             new List<(string, string, string, string)>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             path = configPath;
             var section = "";
@@ -101,10 +101,9 @@ namespace BepInEx.Configuration
                 else if (!text.StartsWith("#") && text.Contains('='))
                     entries.Add((section, text.Split('=')[0].Trim(), text.Substring(text.IndexOf('=') + 1).Trim(), null));
             }
-            if (saveOnInit && !File.Exists(path))
-                Save();
         }
 
+        // A missing key is added with its default, and the file written.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var index = entries.FindIndex(entry => entry.Section == section && entry.Key == key);
