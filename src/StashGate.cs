@@ -1,10 +1,3 @@
-using System.Reflection.Emit;
-using ExitGames.Client.Photon;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using UnityEngine;
-
 namespace BiggerPack;
 
 internal static class StashGate
