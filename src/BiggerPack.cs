@@ -406,7 +406,7 @@ namespace BiggerPack
         {
             Current = __instance;
             var wheel = Wheel(__instance);
-            RefusedBy = wheel != null && wheel.chosenItemText.text == "Slots 5-8 need BiggerPack on every player."
+            RefusedBy = wheel != null && wheel.chosenItemText.text == StashGate.RefusedLine
                 ? __instance : null;
         }
     }
@@ -421,7 +421,7 @@ namespace BiggerPack
             if (SliceHover.RefusedBy == __instance)
             {
                 var wheel = SliceHover.Wheel(__instance);
-                if (wheel != null && wheel.chosenItemText.text == "Slots 5-8 need BiggerPack on every player.")
+                if (wheel != null && wheel.chosenItemText.text == StashGate.RefusedLine)
                     wheel.chosenItemText.text = "";
                 SliceHover.RefusedBy = null;
             }
@@ -440,7 +440,7 @@ namespace BiggerPack
                 SliceHover.Current = null;
             if (SliceHover.RefusedBy != null && SliceHover.Wheel(SliceHover.RefusedBy) == __instance)
             {
-                if (__instance.chosenItemText.text == "Slots 5-8 need BiggerPack on every player.")
+                if (__instance.chosenItemText.text == StashGate.RefusedLine)
                     __instance.chosenItemText.text = "";
                 SliceHover.RefusedBy = null;
             }
@@ -461,7 +461,7 @@ namespace BiggerPack
             if (__instance.backpack.GetData().itemSlots[sliceData.slotID].IsEmpty()
                 && Character.localCharacter.data.currentItem)
             {
-                __instance.chosenItemText.text = "Slots 5-8 need BiggerPack on every player.";
+                __instance.chosenItemText.text = StashGate.RefusedLine;
                 __instance.chosenSlice = Optionable<BackpackWheelSlice.SliceData>.None;
             }
         }
