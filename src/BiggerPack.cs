@@ -103,7 +103,7 @@ namespace BiggerPack
     {
         private static void Postfix(BackpackData __instance)
         {
-            __instance.itemSlots = new ItemSlot[8];
+            __instance.itemSlots = new ItemSlot[PackSize.NewSlots];
         }
     }
 

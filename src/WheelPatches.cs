@@ -49,9 +49,9 @@ internal static class WheelInit
         // Only page 1 rebinds slices 1-4, to backpack indices 4-7. For example, i=0 gives index 4
         // on slice 1.
         if (WheelPages.Page == 1)
-            for (var i = 0; i < 4; i += 1)
+            for (var i = 0; i < PackSize.SlicesPerPage; i += 1)
             {
-                var index = WheelPages.Page * 4 + i;
+                var index = WheelPages.Page * PackSize.SlicesPerPage + i;
                 var slice = __instance.slices[i + 1];
                 // Slices beyond the slot count or the stored array are hidden.
                 var visible = index < slotCount && index < slots.Length;
