@@ -345,10 +345,7 @@ namespace BiggerPack
             lateProblemHandled = true;
             if (PhotonNetwork.InRoom)
             {
-                var local = PhotonNetwork.LocalPlayer;
-                var changes = new Hashtable();
-                changes.Add(PropertyKey, null);
-                local.SetCustomProperties(changes);
+                PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropertyKey, null } });
             }
             Plugin.Log.LogError("BiggerPack: another mod changed a patched method after start (" + Plugin.PatchProblem + "). Slots 5-8 are locked until the game restarts.");
         }
@@ -357,10 +354,7 @@ namespace BiggerPack
         {
             if (!Checked || !Plugin.Active || Plugin.PatchProblem != null)
                 return;
-            var local = PhotonNetwork.LocalPlayer;
-            var changes = new Hashtable();
-            changes.Add(PropertyKey, Plugin.Protocol);
-            local.SetCustomProperties(changes);
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { PropertyKey, Plugin.Protocol } });
             Plugin.Log.LogInfo("Announced BiggerPack " + Plugin.Version + " to the room.");
         }
 
@@ -374,8 +368,7 @@ namespace BiggerPack
                 return false;
             foreach (var player in PhotonNetwork.PlayerList)
             {
-                object value;
-                if (player.CustomProperties.TryGetValue(PropertyKey, out value)
+                if (player.CustomProperties.TryGetValue(PropertyKey, out var value)
                     && value is string s && s == Plugin.Protocol)
                     continue;
                 return false;
