@@ -210,8 +210,8 @@ namespace BiggerPack
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = instructions.ToList();
-            var constants = code.Select((code, index) => (code, index))
-                .Where(pair => pair.code.opcode == OpCodes.Ldc_I4_4).ToList();
+            var constants = code.Select((instruction, index) => (instruction, index))
+                .Where(pair => pair.instruction.opcode == OpCodes.Ldc_I4_4).ToList();
             if (constants.Count != 1)
             {
                 Plugin.PatchProblem = "anchor not found: RefreshVisuals ldc.i4.4 count " + constants.Count;
@@ -272,11 +272,11 @@ namespace BiggerPack
             var code = instructions.ToList();
             var slotsField = AccessTools.Field(typeof(BackpackData), nameof(BackpackData.itemSlots));
             var weightGetter = AccessTools.PropertyGetter(typeof(Item), nameof(Item.CarryWeight));
-            var slots = code.Select((code, index) => (code, index))
-                .Where(pair => pair.code.LoadsField(slotsField)).Select(pair => pair.index).ToList();
+            var slots = code.Select((instruction, index) => (instruction, index))
+                .Where(pair => pair.instruction.LoadsField(slotsField)).Select(pair => pair.index).ToList();
             var backpackBranch = slots.Count == 2 ? slots[0] : -1;
             var weightCall = backpackBranch < 0 ? -1 : code.FindIndex(backpackBranch,
-                code => code.Calls(weightGetter));
+                instruction => instruction.Calls(weightGetter));
             if (weightCall < 0 || weightCall > slots[1])
             {
                 Plugin.PatchProblem = "anchor not found: UpdateWeight contents weight";

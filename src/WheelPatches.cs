@@ -16,7 +16,7 @@ internal static class WheelInit
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         var code = instructions.ToList();
-        var lengths = code.Where(code => code.opcode == OpCodes.Ldlen).ToList();
+        var lengths = code.Where(instruction => instruction.opcode == OpCodes.Ldlen).ToList();
         if (lengths.Count != 1)
         {
             Plugin.PatchProblem = "anchor not found: InitWheel ldlen count " + lengths.Count;
@@ -90,8 +90,8 @@ internal static class WheelUpdate
     {
         var code = instructions.ToList();
         var field = AccessTools.Field(typeof(BackpackWheelSlice.SliceData), nameof(BackpackWheelSlice.SliceData.slotID));
-        var loads = code.Select((code, index) => (code, index))
-            .Where(pair => pair.code.LoadsField(field))
+        var loads = code.Select((instruction, index) => (instruction, index))
+            .Where(pair => pair.instruction.LoadsField(field))
             .Select(pair => pair.index)
             .ToList();
         if (loads.Count != 2)
