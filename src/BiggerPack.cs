@@ -573,11 +573,11 @@ namespace BiggerPack
             var wheelRect = wheel.transform as RectTransform;
             var sourceRect = source.transform as RectTransform;
             var arrowRect = arrow.transform as RectTransform;
-            var savedRadius = emoteRect != null ? Mathf.Min(emoteRect.rect.width, emoteRect.rect.height) : 0f;
-            var radius = wheelRect != null ? Mathf.Min(wheelRect.rect.width, wheelRect.rect.height) : 0f;
-            if (sourceRect != null && arrowRect != null && savedRadius > 0f && radius > 0f)
+            var emoteSize = emoteRect != null ? Mathf.Min(emoteRect.rect.width, emoteRect.rect.height) : 0f;
+            var wheelSize = wheelRect != null ? Mathf.Min(wheelRect.rect.width, wheelRect.rect.height) : 0f;
+            if (sourceRect != null && arrowRect != null && emoteSize > 0f && wheelSize > 0f)
             {
-                var ratio = radius / savedRadius;
+                var ratio = wheelSize / emoteSize;
                 var offset = (Vector2)emoteRect.InverseTransformPoint(sourceRect.position) - emoteRect.rect.center;
                 arrowRect.anchorMin = arrowRect.anchorMax = new Vector2(0.5f, 0.5f);
                 arrowRect.pivot = sourceRect.pivot;
