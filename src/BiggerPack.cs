@@ -96,8 +96,8 @@ namespace BiggerPack
         }
     }
 
-    // 1. The itemSlots array is created in BackpackData.ctor with 8 slots. The read is patched as
-    //    well, so a received pack fills as many of those slots as it holds and clears the rest.
+    // The itemSlots array is created in BackpackData.ctor with 8 slots. The read is patched as
+    // well, so a received pack fills as many of those slots as it holds and clears the rest.
     [HarmonyPatch(typeof(BackpackData), MethodType.Constructor)]
     internal static class PackDataCtor
     {
@@ -151,8 +151,8 @@ namespace BiggerPack
         }
     }
 
-    // 2. Slots 5-8. Visuals with fewer than 8 slot anchors get extra anchors, each one placed like
-    //    the anchor four slots below it.
+    // Slots 5-8. Visuals with fewer than 8 slot anchors get extra anchors, each one placed like
+    // the anchor four slots below it.
     [HarmonyPatch(typeof(BackpackVisuals), nameof(BackpackVisuals.RefreshVisuals))]
     internal static class PackVisuals
     {
@@ -237,8 +237,8 @@ namespace BiggerPack
         }
     }
 
-    // 3. Half weight. In UpdateWeight the first CarryWeight read after the first itemSlots load is
-    //    replaced, so the contents of a normal backpack count at half their total, rounded up.
+    // Half weight. In UpdateWeight the first CarryWeight read after the first itemSlots load is
+    // replaced, so the contents of a normal backpack count at half their total, rounded up.
     [HarmonyPatch(typeof(CharacterAfflictions), nameof(CharacterAfflictions.UpdateWeight))]
     internal static class PackWeight
     {
@@ -289,8 +289,8 @@ namespace BiggerPack
         }
     }
 
-    // 4. At start the mod checks that no other mod patches the backpack methods, then announces its
-    //    protocol to the room. Slots 5-8 need every room member to have announced the same protocol.
+    // At start the mod checks that no other mod patches the backpack methods, then announces its
+    // protocol to the room. Slots 5-8 need every room member to have announced the same protocol.
     internal sealed class RoomCheck : MonoBehaviour, IMatchmakingCallbacks
     {
         internal const string PropertyKey = "quadero.biggerpack";
@@ -440,8 +440,8 @@ namespace BiggerPack
         }
     }
 
-    // 5. Slots 5-8 take a stashed item only when the slot is empty and every player in the room
-    //    has BiggerPack. Otherwise hovering such a slot with an item in hand shows why.
+    // Slots 5-8 take a stashed item only when the slot is empty and every player in the room
+    // has BiggerPack. Otherwise hovering such a slot with an item in hand shows why.
     [HarmonyPatch(typeof(BackpackWheel), "Hover")]
     internal static class StashHover
     {
@@ -479,8 +479,8 @@ namespace BiggerPack
         }
     }
 
-    // 6. Two pages of four. The page arrows are copies of the emote wheel's arrows, parented to the
-    //    backpack wheel and turning its page.
+    // Two pages of four. The page arrows are copies of the emote wheel's arrows, parented to the
+    // backpack wheel and turning its page.
     internal static class WheelPages
     {
         internal static int Page;
