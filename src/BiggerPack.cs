@@ -27,7 +27,7 @@ namespace BiggerPack
         internal static bool Active;
         internal static string PatchProblem;
 
-        private static readonly (string, Type)[] PatchRows =
+        private static readonly (string Name, Type Patch)[] PatchRows =
         {
             ("data ctor", typeof(PackDataCtor)),
             ("data read", typeof(PackDataRead)),
@@ -62,16 +62,16 @@ namespace BiggerPack
             {
                 try
                 {
-                    harmony.CreateClassProcessor(row.Item2).Patch();
+                    harmony.CreateClassProcessor(row.Patch).Patch();
                 }
                 catch (Exception e)
                 {
-                    TurnOff(row.Item1, e.GetType().Name);
+                    TurnOff(row.Name, e.GetType().Name);
                     return;
                 }
                 if (PatchProblem != null)
                 {
-                    TurnOff(row.Item1, PatchProblem);
+                    TurnOff(row.Name, PatchProblem);
                     return;
                 }
             }
@@ -308,7 +308,7 @@ namespace BiggerPack
                 return;
             }
 
-            var rows = new (string, MethodBase)[]
+            var rows = new (string Name, MethodBase Method)[]
             {
                 ("BackpackData.ctor",
                     AccessTools.Constructor(typeof(BackpackData), Type.EmptyTypes)),
@@ -323,12 +323,12 @@ namespace BiggerPack
             };
             foreach (var row in rows)
             {
-                var info = Harmony.GetPatchInfo(row.Item2);
+                var info = Harmony.GetPatchInfo(row.Method);
                 if (info != null)
                     foreach (var owner in info.Owners)
                         if (owner != Plugin.Guid)
                         {
-                            Plugin.TurnOff(row.Item1, "also patched by " + owner);
+                            Plugin.TurnOff(row.Name, "also patched by " + owner);
                             return;
                         }
             }
