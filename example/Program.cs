@@ -127,6 +127,11 @@ public sealed class Game
                 PhotonNetwork.JoinOrCreateRoom(words[1]);
                 break;
             case "player":
+                if (!PhotonNetwork.InRoom)
+                {
+                    Console.WriteLine("Join a room first.");
+                    break;
+                }
                 var other = new Photon.Realtime.Player(words[1]);
                 if (words.Length > 2)
                     other.SetCustomProperties(new Hashtable { { "quadero.biggerpack", words[2] } });
