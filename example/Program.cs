@@ -134,7 +134,7 @@ public sealed class Game
                 }
                 var other = new Photon.Realtime.Player(words[1]);
                 if (words.Length > 2)
-                    other.SetCustomProperties(new Hashtable { { "quadero.biggerpack", words[2] } });
+                    other.SetCustomProperties(new Hashtable { { RoomCheck.PropertyKey, words[2] } });
                 PhotonNetwork.CurrentRoom.AddPlayer(other);
                 break;
             case "state":
@@ -166,6 +166,6 @@ public sealed class Game
             "label: " + (label != null && label.gameObject.activeInHierarchy ? label.GetComponent<TextMeshProUGUI>().text : "-"),
             "arrows: " + string.Join(" ", new[] { "prev", "next" }.Where(name => Arrow(name) is Transform arrow && arrow.gameObject.activeInHierarchy)),
             "room: " + (PhotonNetwork.OfflineMode ? "offline" : !PhotonNetwork.InRoom ? "none" : PhotonNetwork.CurrentRoom.Name + " " + string.Join(", ",
-                PhotonNetwork.PlayerList.Select(player => player.NickName + " " + (player.CustomProperties.TryGetValue("quadero.biggerpack", out var protocol) ? protocol : "-")))));
+                PhotonNetwork.PlayerList.Select(player => player.NickName + " " + (player.CustomProperties.TryGetValue(RoomCheck.PropertyKey, out var protocol) ? protocol : "-")))));
     }
 }
